@@ -56,7 +56,7 @@ namespace EPiServer.Packaging.Converter
         public IDictionary<string, string> GetSourcePathReplacements(LocalPackage package)
         {
             IDictionary<string, string> sourcePathReplacements = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            // GetModulePath starts with a backslash, and Substring(1) drops it so that
+            // GetModulePath starts with a separator, and Substring(1) drops it so that
             // Path.Combine does not treat the module path as rooted and discard the content
             // directory.
             var contentModuleRoot = Path.Combine(NuGet.Constants.ContentDirectory, GetModulePath(package).Substring(1));
@@ -70,14 +70,14 @@ namespace EPiServer.Packaging.Converter
                     // Keys are matched in GenerateNuspec by prefix in dictionary order, so a
                     // framework-specific key such as "lib\net45" is only chosen over the plain
                     // "lib" key if it is enumerated first.
-                    sourcePathReplacements[frameWorkSource] = NuGet.Constants.BinDirectory + "\\";
+                    sourcePathReplacements[frameWorkSource] = NuGet.Constants.BinDirectory + Path.DirectorySeparatorChar;
                     var frameWorkContent = Path.Combine(NuGet.Constants.BinDirectory,
                         VersionUtility.GetShortFrameworkName(frameworkAssembly.TargetFramework));
                     sourcePathReplacements[Path.Combine(contentModuleRoot, frameWorkContent)] =
-                        NuGet.Constants.BinDirectory + "\\";
+                        NuGet.Constants.BinDirectory + Path.DirectorySeparatorChar;
                 }
             }
-            sourcePathReplacements[NuGet.Constants.LibDirectory] = NuGet.Constants.BinDirectory + "\\";
+            sourcePathReplacements[NuGet.Constants.LibDirectory] = NuGet.Constants.BinDirectory + Path.DirectorySeparatorChar;
             // Add rather than the indexer means a duplicate key throws here; the module root maps
             // to an empty prefix, so module files are sourced relative to the module folder.
             sourcePathReplacements.Add(contentModuleRoot, string.Empty);
@@ -96,7 +96,7 @@ namespace EPiServer.Packaging.Converter
 
         private IEnumerable<IPackageFile> EnsureConfigs(LocalPackage localPackage, DirectoryInfo tempDir, bool zip)
         {
-            string moduleConfigPath = string.Format("{0}{1}\\module.config", NuGet.Constants.ContentDirectory, GetModulePath(localPackage));
+            string moduleConfigPath = Path.Combine(NuGet.Constants.ContentDirectory + GetModulePath(localPackage), "module.config");
             IPackageFile existingFile = localPackage.GetContentFiles()
                 .FirstOrDefault(f => f.Path.Equals(moduleConfigPath, StringComparison.OrdinalIgnoreCase));
 
@@ -127,7 +127,7 @@ namespace EPiServer.Packaging.Converter
                 return localPackage.GetContentFiles();
 
             string webConfigDir = NuGet.Constants.ContentDirectory + GetModulePath(localPackage);
-            string configPath = string.Format("{0}\\web.config", webConfigDir);
+            string configPath = Path.Combine(webConfigDir, "web.config");
             IPackageFile existingFile = localPackage.GetContentFiles()
                 .FirstOrDefault(f => f.Path.Equals(configPath, StringComparison.OrdinalIgnoreCase));
 
@@ -254,7 +254,7 @@ namespace EPiServer.Packaging.Converter
         public IEnumerable<IPackageFile> EnsureLibFilesInBinFolder(LocalPackage localPackage)
         {
             var libFiles = new List<IPackageFile>();
-            var libContentPath = string.Format("{0}{1}\\bin\\", NuGet.Constants.ContentDirectory, GetModulePath(localPackage));
+            var libContentPath = Path.Combine(NuGet.Constants.ContentDirectory + GetModulePath(localPackage), "bin");
             var exisitingCopies = localPackage.GetContentFiles();
             foreach (PhysicalPackageFile dll in localPackage.GetLibFiles())
             {
@@ -277,7 +277,7 @@ namespace EPiServer.Packaging.Converter
         internal string GetModulePath(LocalPackage localPackage)
         {
             var isProtected = IsProtectedAddon(localPackage);
-            return string.Format(@"\{0}\{1}{2}", _moduleName, isProtected ? _protectedName + "\\" : string.Empty, localPackage.Id);
+            return Path.DirectorySeparatorChar + Path.Combine(_moduleName, isProtected ? _protectedName : string.Empty, localPackage.Id);
         }
 
         private bool IsProtectedAddon(LocalPackage localPackage)

@@ -13,7 +13,7 @@ namespace EPiServer.Packaging.Converter
         static int Main(string[] args)
         {
             var options = new Options();
-            var checkParser = Parser.Default.ParseArgumentsStrict(args, options, null);
+            var checkParser = Parser.Default.ParseArguments<Options>(args).WithParsed(o => options = o) is Parsed<Options>;
             if (checkParser)
             {
                 bool zip;
@@ -100,13 +100,13 @@ namespace EPiServer.Packaging.Converter
         private static IPackageFile CreateZipPackageFile(LocalPackage package, PackageModifier modifier, string zipFile)
         {
             string contentPath = NuGet.Constants.ContentDirectory + modifier.GetModulePath(package);
-            string zipPath = string.Format("{0}\\{1}.zip", contentPath, package.Id);
+            string zipPath = Path.Combine(contentPath, package.Id + ".zip");
             IPackageFile existingFile = package.GetContentFiles().FirstOrDefault(f => f.Path.Equals(zipPath, StringComparison.OrdinalIgnoreCase));
             // A zip already present at the target path is reused, and the newly built archive is
             // then ignored.
             var zipContentFile = existingFile ?? new PhysicalPackageFile()
             {
-                TargetPath = $"{contentPath}\\{package.Id}.zip",
+                TargetPath = zipPath,
                 SourcePath = zipFile
             };
 
