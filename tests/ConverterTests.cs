@@ -58,7 +58,7 @@ namespace EPiServer.Packaging.Converter.Tests
             Assert.Equal("1.0.0", module.Attribute("version").Value);
 
             var nuspec = XDocument.Load(Path.ChangeExtension(package, ".nuspec"));
-            var sources = nuspec.Descendants().Where(e => e.Name.LocalName == "file").ToDictionary(e => Slashed(e.Attribute("target").Value), e => Slashed(e.Attribute("src").Value));
+            var sources = Sources(nuspec);
             Assert.Equal("bin/A.dll", sources["lib/net45/A.dll"]);
             Assert.Equal("ClientResources/app.js", sources["content/modules/_protected/MyAddon/ClientResources/app.js"]);
             Assert.Equal(new[] { "EPiServer.Packaging [3.2.0, 4.0)", "Other.Lib [1.2, 2.0)", "EPiServer.CMS.Core [7.999, 9.0)", "EPiServer.CMS.UI [7.999, 9.0)" }, Dependencies(nuspec));
@@ -107,7 +107,7 @@ namespace EPiServer.Packaging.Converter.Tests
             using (var outer = ZipFile.OpenRead(package))
             using (var zip = new ZipArchive(outer.GetEntry(root + "MyAddon.zip").Open()))
                 Assert.Equal(new[] { "ClientResources/app.js", "Views/index.html" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
-            var targets = XDocument.Load(Path.ChangeExtension(package, ".nuspec")).Descendants().Where(e => e.Name.LocalName == "file").Select(e => Slashed(e.Attribute("target").Value));
+            var targets = Sources(XDocument.Load(Path.ChangeExtension(package, ".nuspec"))).Keys;
             Assert.Contains(root + "MyAddon.zip", targets);
             Assert.Contains(root + "web.config", targets);
         }
@@ -183,6 +183,12 @@ namespace EPiServer.Packaging.Converter.Tests
         private static IEnumerable<string> Dependencies(XDocument nuspec)
         {
             return nuspec.Descendants().Where(e => e.Name.LocalName == "dependency").Select(e => e.Attribute("id").Value + " " + e.Attribute("version").Value);
+        }
+
+        /// <summary>The nuspec's file sources by their targets, with forward slashes.</summary>
+        private static Dictionary<string, string> Sources(XDocument nuspec)
+        {
+            return nuspec.Descendants().Where(e => e.Name.LocalName == "file").ToDictionary(e => Slashed(e.Attribute("target").Value), e => Slashed(e.Attribute("src").Value));
         }
 
         private static string Slashed(string path)
