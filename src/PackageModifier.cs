@@ -234,9 +234,9 @@ namespace EPiServer.Packaging.Converter
 
             var tagsAttribute = xDoc.Root.Attribute("tags");
             if (tagsAttribute == null)
-                xDoc.Root.Add(new XAttribute("tags", localPackage.Tags));
+                xDoc.Root.Add(new XAttribute("tags", localPackage.Tags ?? string.Empty));
             else if (string.IsNullOrEmpty(tagsAttribute.Value))
-                tagsAttribute.Value = localPackage.Tags;
+                tagsAttribute.Value = localPackage.Tags ?? string.Empty;
 
             var productNameAttribute = xDoc.Root.Attribute("productName");
             if (productNameAttribute == null)
@@ -284,7 +284,7 @@ namespace EPiServer.Packaging.Converter
         {
             // Protection is decided by a substring match on the raw tag string, so any tag
             // containing this text also counts.
-            return localPackage.Tags.Contains("EPiServerModulePackage");
+            return localPackage.Tags != null && localPackage.Tags.Contains("EPiServerModulePackage");
         }
     }
 }

@@ -19,9 +19,7 @@ namespace EPiServer.Packaging.Converter
             Save(targetFilePath, s => builder.Save(s));
 
             var nuspecManifest = GenerateNuspec(builder, sourcePathReplacements);
-            // Replaces every "nupkg" in the path, not only the extension, to get the nuspec file
-            // name.
-            Save(targetFilePath.Replace("nupkg", "nuspec"), s => nuspecManifest.Save(s));
+            Save(Path.ChangeExtension(targetFilePath, "nuspec"), s => nuspecManifest.Save(s));
         }
 
         private void CopyMetadata(IPackageMetadata source, PackageBuilder builder)

@@ -23,11 +23,11 @@ namespace EPiServer.Packaging.Converter
                 // Copy to temp directory and use that to resolve file paths and rename ellements of package
                 var tempDirName = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempDirName);
-                // Copy the zip package to a temp directory
-                // This is currently needed for nuget to be able to resolve the file paths
-                File.Copy(options.SourcePath, Path.Combine(tempDirName, Path.GetFileName(options.SourcePath)));
                 try
                 {
+                    // Copy the zip package to a temp directory
+                    // This is currently needed for nuget to be able to resolve the file paths
+                    File.Copy(options.SourcePath, Path.Combine(tempDirName, Path.GetFileName(options.SourcePath)));
                     var fileSystem = new PhysicalFileSystem(tempDirName);
                     var zipRepository = new LocalPackageRepository(new DefaultPackagePathResolver(fileSystem),
                         fileSystem, false);
@@ -101,10 +101,9 @@ namespace EPiServer.Packaging.Converter
         {
             string contentPath = NuGet.Constants.ContentDirectory + modifier.GetModulePath(package);
             string zipPath = Path.Combine(contentPath, package.Id + ".zip");
-            IPackageFile existingFile = package.GetContentFiles().FirstOrDefault(f => f.Path.Equals(zipPath, StringComparison.OrdinalIgnoreCase));
-            // A zip already present at the target path is reused, and the newly built archive is
-            // then ignored.
-            var zipContentFile = existingFile ?? new PhysicalPackageFile()
+            // The newly built archive always takes the target path; a zip the add-on already had
+            // there was moved into it with the other content.
+            var zipContentFile = new PhysicalPackageFile()
             {
                 TargetPath = zipPath,
                 SourcePath = zipFile

@@ -67,7 +67,7 @@ namespace EPiServer.Packaging.Converter.Tests
         [Fact]
         public void ConvertToOutputPathLeavesSourceUntouched()
         {
-            var package = BuildAddon("tools", ("content/ClientResources/app.js", "app"));
+            var package = BuildAddon(null, ("content/ClientResources/app.js", "app"));
             var original = File.ReadAllBytes(package);
             var output = Path.Combine(_dir, "out.nupkg");
 
@@ -96,6 +96,7 @@ namespace EPiServer.Packaging.Converter.Tests
             var package = BuildAddon(Protected,
                 ("content/ClientResources/app.js", "app"),
                 ("content/Views/index.html", "view"),
+                ("content/MyAddon.zip", "old"),
                 ("lib/net45/A.dll", "45"));
 
             Assert.Equal(0, Run("-s", package, "-z", "true"));
@@ -106,7 +107,7 @@ namespace EPiServer.Packaging.Converter.Tests
             Assert.Contains("<deny users=\"?\" />", entries[root + "web.config"]);
             using (var outer = ZipFile.OpenRead(package))
             using (var zip = new ZipArchive(outer.GetEntry(root + "MyAddon.zip").Open()))
-                Assert.Equal(new[] { "ClientResources/app.js", "Views/index.html" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
+                Assert.Equal(new[] { "ClientResources/app.js", "MyAddon.zip", "Views/index.html" }, zip.Entries.Select(e => e.FullName).OrderBy(n => n, StringComparer.Ordinal));
             var targets = Sources(XDocument.Load(Path.ChangeExtension(package, ".nuspec"))).Keys;
             Assert.Contains(root + "MyAddon.zip", targets);
             Assert.Contains(root + "web.config", targets);
@@ -151,7 +152,8 @@ namespace EPiServer.Packaging.Converter.Tests
         {
             var builder = new PackageBuilder { Id = "MyAddon", Version = new SemanticVersion("1.0.0"), Description = "An add-on" };
             builder.Authors.Add("Tester");
-            builder.Tags.Add(tags);
+            if (tags != null)
+                builder.Tags.Add(tags);
             builder.DependencySets.Add(new PackageDependencySet(null, new[]
             {
                 new PackageDependency("Other.Lib", VersionUtility.ParseVersionSpec("[1.2, 2.0)")),
