@@ -77,15 +77,15 @@ namespace EPiServer.Packaging.Converter
             // The dependency sets built here are never assigned to the manifest, so it keeps what
             // Manifest.Create produced from the builder.
             var dependencySets = new List<ManifestDependencySet>();
-            foreach (var package in builder.DependencySets)
+            foreach (var dependencySet in builder.DependencySets)
             {
                 var set = new ManifestDependencySet
                 {
-                    TargetFramework = package.TargetFramework != null ? VersionUtility.GetFrameworkString(package.TargetFramework) : null
+                    TargetFramework = dependencySet.TargetFramework != null ? VersionUtility.GetFrameworkString(dependencySet.TargetFramework) : null
                 };
 
                 var dependencies = new List<ManifestDependency>();
-                foreach (PackageDependency dependency in package.Dependencies)
+                foreach (PackageDependency dependency in dependencySet.Dependencies)
                 {
                     dependencies.Add(new ManifestDependency
                     {

@@ -95,8 +95,8 @@ namespace EPiServer.Packaging.Converter
 
             // The range is [3.2.0, 4.0). It always replaces any existing packaging range, and the
             // entry is placed first in its set.
-            var newPackagingSet = new PackageDependency(packagingId, new VersionSpec { IsMaxInclusive = false, IsMinInclusive = true, MaxVersion = new SemanticVersion("4.0"), MinVersion = new SemanticVersion("3.2.0") });
-            var newDependencies = new List<PackageDependency>(new[] { newPackagingSet });
+            var packagingDependency = new PackageDependency(packagingId, new VersionSpec { IsMaxInclusive = false, IsMinInclusive = true, MaxVersion = new SemanticVersion("4.0"), MinVersion = new SemanticVersion("3.2.0") });
+            var newDependencies = new List<PackageDependency>(new[] { packagingDependency });
 
             if (packagingSet != null)
             {
