@@ -103,13 +103,11 @@ namespace EPiServer.Packaging.Converter
             string zipPath = Path.Combine(contentPath, package.Id + ".zip");
             // The newly built archive always takes the target path; a zip the add-on already had
             // there was moved into it with the other content.
-            var zipContentFile = new PhysicalPackageFile()
+            return new PhysicalPackageFile()
             {
                 TargetPath = zipPath,
                 SourcePath = zipFile
             };
-
-            return zipContentFile;
         }
 
         private static bool ValidateAndGetPaths(string[] args, out string packagePath, out string outputPath)

@@ -66,8 +66,7 @@ namespace EPiServer.Packaging.Converter
                     {
                         // Mappings from the argument carry no Version, so the old dependency's
                         // range is kept under the new id.
-                        var newDependency = new PackageDependency(updateEntry.Id, (updateEntry.Version != null) ? updateEntry.Version : depToReplace.VersionSpec);
-                        newDependencies.Add(newDependency);
+                        newDependencies.Add(new PackageDependency(updateEntry.Id, updateEntry.Version ?? depToReplace.VersionSpec));
                     }
                 }
 
@@ -103,9 +102,8 @@ namespace EPiServer.Packaging.Converter
                 newDependencies.AddRange(packagingSet.Set.Dependencies.Where(p => !p.Id.Equals(packagingId, StringComparison.OrdinalIgnoreCase)));
             }
 
-            var framework = (packagingSet != null && packagingSet.Set.TargetFramework != null) ? packagingSet.Set.TargetFramework : null;
-            var depSet = new PackageDependencySet(framework, newDependencies);
-            dependencySets.Add(depSet);
+            var framework = packagingSet != null ? packagingSet.Set.TargetFramework : null;
+            dependencySets.Add(new PackageDependencySet(framework, newDependencies));
         }
 
         class DependecyMap
